@@ -96,7 +96,7 @@ namespace ValheimAdminForge
         {
             // Flushed before unpatching so pending audit entries are written on shutdown.
             Net.AuditLog.Flush();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -124,7 +124,7 @@ namespace ValheimAdminForge.Catalog
             try
             {
                 MethodInfo original = AccessTools.Method(targetType, methodName);
-                Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
+                HarmonyLib.Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
                 if (info == null) return;
                 // Its id differs from Admin Forge's own, so these wrappers never match the
                 // self-skip check on a later pass.

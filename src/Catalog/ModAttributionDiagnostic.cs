@@ -36,7 +36,7 @@ namespace ValheimAdminForge.Catalog
         private static void LogPatchOwners(System.Type type, string methodName)
         {
             var original = AccessTools.Method(type, methodName);
-            Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
+            HarmonyLib.Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
             if (info == null)
             {
                 Plugin.Log.LogInfo($"Admin Forge: mod-attribution check — nothing patches {type.Name}.{methodName}");

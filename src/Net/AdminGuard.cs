@@ -70,7 +70,7 @@ namespace ValheimAdminForge.Net
         /// </summary>
         public static AdminRequestContext LocalHostContext()
         {
-            return new AdminRequestContext(0L, string.Empty, isServerAdmin: true);
+            return new AdminRequestContext(0L, string.Empty, senderIsAdmin: true);
         }
 
         /// <summary>
