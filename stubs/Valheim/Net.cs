@@ -392,7 +392,8 @@ public class ZNet : MonoBehaviour
     private SyncedList m_adminList;
     private SyncedList m_bannedList;
     private bool m_adminFromServer;
-    private long m_nextUid = 1001;
+    // Peer ids start at a random point on every server run, so ids from an earlier run never come back.
+    private long m_nextUid = new System.Random().Next(1, 1000000) * 1000L + 1;
     private float m_syncTimer;
 
     private void Awake()
