@@ -36,7 +36,15 @@ internal static class Program
             File.Copy(dll, Path.Combine(Paths.PluginPath, Path.GetFileName(dll)), true);
         Chainloader.Start();
         MessageHud.MessageShown += (type, text) => Console.WriteLine("[hud " + type + "] " + text);
-        GameWorld.Boot(mode, root, Arg("--name", "Admin"), Arg("--id", "Steam_76561198000000001"));
+        string name = Arg("--name", "Admin"), id = Arg("--id", "Steam_76561198000000001");
+        GameWorld.Boot(mode, root, name, id);
+        if (mode == WorldMode.ListenHost || mode == WorldMode.DedicatedServer)
+            ZNet.instance.gameObject.AddComponent<ZNetListener>().Listen(int.Parse(Arg("--port", "2456")));
+        if (mode == WorldMode.Client)
+        {
+            string[] hostPort = Arg("--connect", "").Split(':');
+            ZNet.instance.ConnectToServer(TcpSocket.Connect(hostPort[0], int.Parse(hostPort[1]), id, name));
+        }
         Console.WriteLine("world up: " + mode + ", root " + root);
 
         new Thread(() =>
