@@ -115,13 +115,13 @@ namespace ValheimAdminForge.Tests
             using (new TestWorld())
             {
                 AdminWindow.IsOpen = true;
-                TestWorld.Frames(1);
-                Assert.Contains("[Bronze axe   V · OneHandedWeapon]", EngineLoop.Screen);
-                foreach (var (tab, row) in new[] { ("Effects", "[Poisoned   V · Poison · poison]"), ("Creatures", "[Boar   V · AnimalsVeg · 10 hp]"),
-                    ("Events", "[army_eikthyr   Meadows · 120s]"), ("Players", "[Admin (you)   (") })
+                // The tabs keep their filters between worlds, so each is cleared first.
+                foreach (var (tab, row) in new[] { ("Items", "[Bronze axe   V · OneHandedWeapon]"), ("Effects", "[Poisoned   V · Poison · poison]"),
+                    ("Creatures", "[Boar   V · AnimalsVeg · 10 hp]"), ("Events", "[army_eikthyr   Meadows · 120s]"), ("Players", "[Admin (you)   (") })
                 {
                     EngineLoop.Click(tab);
-                    TestWorld.Frames(2);
+                    EngineLoop.Type(1, "");
+                    TestWorld.Frames(3);
                     Assert.Contains(row, EngineLoop.Screen);
                 }
             }

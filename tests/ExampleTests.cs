@@ -15,6 +15,7 @@ namespace ValheimAdminForge.Tests
                 TestWorld.Frames(2);
                 Assert.Contains("== ADMIN FORGE ==", EngineLoop.Screen);
 
+                EngineLoop.Click("Items");
                 EngineLoop.Type(1, "stone");
                 EngineLoop.Type(2, "7");
                 TestWorld.Frames(3);

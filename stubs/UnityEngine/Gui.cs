@@ -236,7 +236,7 @@ namespace UnityEngine
         // The window function runs in place; the window adds a "== TITLE ==" line.
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
-            int depth = GuiPass.BeginWindow(text);
+            int depth = GuiPass.BeginWindow(text + " == " + clientRect.width + "x" + clientRect.height);
             try
             {
                 func(id);
@@ -407,7 +407,7 @@ namespace UnityEngine
             Flush();
             int depth = s_depth;
             s_depth = 0;
-            Emit("== " + title + " ==");
+            Emit("== " + title);
             return depth;
         }
 
