@@ -68,6 +68,21 @@ namespace ValheimAdminForge.Tests
             BepInEx.Logging.Logger.LogEvent -= OnLog;
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
+
+        /// <summary>Runs frames until done() holds or the simulated seconds run out; returns done().</summary>
+        public static bool RunUntil(Func<bool> done, float seconds)
+        {
+            for (float end = Time.realtimeSinceStartup + seconds; !done() && Time.realtimeSinceStartup < end;) EngineLoop.RunFrame();
+            return done();
+        }
+
+        /// <summary>Opens the admin window on a tab (tests go back to "Items", where the window starts).</summary>
+        public static void OpenTab(string tab)
+        {
+            Gui.AdminWindow.IsOpen = true;
+            EngineLoop.Click(tab);
+            Frames(2);
+        }
     }
 
     /// <summary>The client end of a remote player: what the server sent it.</summary>
