@@ -57,6 +57,24 @@ namespace ValheimAdminForge.Tests
             }
         }
 
+        [Fact]
+        public void RemoteAdminsGive_ReachesTheTargetClientsInventory()
+        {
+            using (var w = new TestWorld())
+            {
+                File.WriteAllText(Path.Combine(w.Root, "adminlist.txt"), "Steam_76561198000000002\n");
+                Remote ann = TestWorld.Join("Steam_76561198000000002", "Ann", Vector3.zero);
+                Remote bob = TestWorld.Join("Steam_76561198000000003", "Bob", Vector3.zero);
+                // Bob's end runs the plug-in's own client handler; in one process its local player is the only one.
+                bob.Rpc.Register<ZPackage>("VAF_Exec", AdminRpc.Safe("VAF_Exec", AdminRpc.OnExec));
+
+                ann.Request("give_item", GiveItemCommand.BuildArgs("Stone", 12, bob.Peer.m_characterID));
+                Assert.Equal(new[] { (true, "", "give_item") }, Verdicts(ann));
+                bob.Rpc.Update();
+                Assert.Equal(12, TestWorld.Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Stone").Sum(i => i.m_stack));
+            }
+        }
+
         private static (bool Admin, bool VersionOk, string Server) Hello(Remote r, string version)
         {
             var pkg = new ZPackage();
