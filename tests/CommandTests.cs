@@ -57,6 +57,66 @@ namespace ValheimAdminForge.Tests
         }
 
         [Fact]
+        public void Teleport_ToAMapPickedPoint_ADragPicksNothing()
+        {
+            using (new TestWorld())
+            {
+                TestWorld.OpenTab("Players");
+                EngineLoop.Click("Map");
+                TestWorld.Frames(2);
+                Assert.Equal((false, Minimap.MapMode.Large), (Gui.AdminWindow.IsOpen, Minimap.instance.m_mode));
+
+                // A press dragged 50 px is a map drag, not a pick.
+                EngineLoop.MoveMouse(1000f, 500f);
+                EngineLoop.HoldKey(KeyCode.Mouse0);
+                TestWorld.Frames(2);
+                EngineLoop.MoveMouse(1050f, 500f);
+                EngineLoop.ReleaseKey(KeyCode.Mouse0);
+                TestWorld.Frames(2);
+                Assert.False(Gui.AdminWindow.IsOpen);
+
+                // A click 100 px right of and 50 px above the centre: 8 m a pixel around the player.
+                EngineLoop.MoveMouse(1060f, 590f);
+                EngineLoop.HoldKey(KeyCode.Mouse0);
+                TestWorld.Frames(2);
+                EngineLoop.ReleaseKey(KeyCode.Mouse0);
+                TestWorld.Frames(3);
+                float ground = WorldGenerator.instance.GetHeight(800f, 400f);
+                Assert.True(Gui.AdminWindow.IsOpen);
+                Assert.Contains($"#2:\"800\"  #3:\"{ground:0.#}\"  #4:\"400\"  [Map]  [Go]", EngineLoop.Screen);
+
+                EngineLoop.Click("Go");
+                TestWorld.Frames(2);
+                Assert.Equal(800f, TestWorld.Me.transform.position.x, 3);
+                Assert.Equal(400f, TestWorld.Me.transform.position.z, 3);
+                EngineLoop.Click("Items");
+                TestWorld.Frames(2);
+            }
+        }
+
+        [Fact]
+        public void DropGhost_AfterThreeSeconds_MovesTheRecordAndClearsTheStaleCopy()
+        {
+            using (new TestWorld())
+            {
+                Remote ann = TestWorld.Join("Steam_76561198000000002", "Ann", new Vector3(50f, 3f, 50f));
+                ZDOID id = ann.Peer.m_characterID;
+                ZNetScene.instance.SyncPlayerProxy(id, "Ann", new Vector3(50f, 3f, 50f));
+                var drop = new ZPackage();
+                drop.Write(id);
+                drop.Write(new Vector3(-200f, 5f, 10f));
+                AdminRpc.OnDropGhost(null, new ZPackage(drop.GetArray()));
+
+                TestWorld.Frames(80);
+                Assert.Contains(Player.GetAllPlayers(), p => p.GetZDOID() == id);
+                TestWorld.Frames(15);
+                Assert.DoesNotContain(Player.GetAllPlayers(), p => p.GetZDOID() == id);
+                Assert.Equal(new Vector3(-200f, 5f, 10f), ZDOMan.instance.GetZDO(id).GetPosition());
+                Assert.NotNull(TestWorld.Me);
+            }
+        }
+
+        [Fact]
         public void SpawnCreature_CapsCountAndLevel_AppliesTamedAndScatter()
         {
             using (new TestWorld())

@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using ValheimAdminForge.Commands;
 using ValheimAdminForge.Net;
 using Xunit;
@@ -29,6 +30,45 @@ namespace ValheimAdminForge.Tests
                 AdminRpc.Send("give_item", GiveItemCommand.BuildArgs("Stone", 1001, ZDOID.None));
                 Assert.Empty(Stacks("Stone"));
                 Assert.Contains("TopLeft: Admin Forge: amount 1001 out of range (1..1000)", TestWorld.Messages);
+            }
+        }
+
+        /// <summary>The item rows on the screen, in order.</summary>
+        private static string[] Rows()
+            => EngineLoop.Screen.Split('\n').Where(l => l.EndsWith("[Give]")).Select(l => l.Substring(1, l.IndexOf("   ") - 1)).ToArray();
+
+        private static void Input(params (string Click, int Field, string Text)[] steps)
+        {
+            foreach (var (click, field, text) in steps)
+            {
+                if (click != null) EngineLoop.Click(click, System.Math.Max(1, field));
+                else EngineLoop.Type(field, text);
+            }
+            TestWorld.Frames(steps.Length + 2);
+        }
+
+        [Fact]
+        public void ItemsTab_SearchRanks_CategoryOriginSortFilter_DetailsAndQuantityCap()
+        {
+            using (new TestWorld())
+            {
+                TestWorld.OpenTab("Items");
+                Input((null, 1, "wood"), (null, 2, "1"));
+                Assert.Equal(new[] { "Wood", "Wood arrow", "Wood shield" }, Rows());
+                Input(("Type", 0, null));
+                Assert.Equal(new[] { "Wood shield", "Wood", "Wood arrow" }, Rows());
+
+                Input(("Name", 0, null), (null, 1, ""), ("Food", 0, null));
+                Assert.Equal(new[] { "Cooked boar meat", "Minor healing mead", "Perch", "Raspberries", "Yggdrasil porridge" }, Rows());
+                Input(("Modded", 0, null));
+                Assert.Contains("0 / 30 items", EngineLoop.Screen);
+
+                // Details of a clicked row; the typed quantity is capped at General/MaxQuantity.
+                Input(("All", 0, null), ("All", 2, null), (null, 1, "rasp"), ("Raspberries   V · Consumable", 0, null), (null, 2, "5000"));
+                Assert.Contains("Type: Consumable    Origin: Vanilla    Max stack: 10    Max quality: 1", EngineLoop.Screen);
+                Assert.Contains("#2:\"5000\"", EngineLoop.Screen);
+                Input(("Give 100", 0, null), (null, 1, ""), (null, 2, "1"));
+                Assert.Equal(105, TestWorld.Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Raspberry").Sum(i => i.m_stack));
             }
         }
 

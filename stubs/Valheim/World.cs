@@ -220,7 +220,8 @@ public class ZNetScene : MonoBehaviour
         if (zdo != null)
         {
             m_instances.Remove(zdo);
-            ZDOMan.instance?.DestroyZDO(zdo);
+            // Only the owner removes the record; another machine's object just loses its local copy.
+            if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
         }
         Object.Destroy(go);
     }
