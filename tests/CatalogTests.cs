@@ -27,6 +27,16 @@ namespace ValheimAdminForge.Tests
                 Chainloader.PluginInfos["com.jotunn.jotunn"] = new PluginInfo { Metadata = new BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.0.0") };
                 new Harmony(Guid).Patch(AccessTools.Method(typeof(ObjectDB), nameof(ObjectDB.Awake)),
                     postfix: new HarmonyMethod(typeof(OtherMod), nameof(Postfix)));
+                new Harmony(Guid).Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.Awake)),
+                    postfix: new HarmonyMethod(typeof(OtherMod), nameof(ScenePostfix)));
+            }
+
+            private static void ScenePostfix(ZNetScene __instance)
+            {
+                var beast = new GameObject("OtherBeast");
+                beast.SetActive(false);
+                beast.AddComponent<Character>().m_name = "$enemy_otherbeast";
+                __instance.m_prefabs.Add(beast);
             }
 
             public static void Remove()
@@ -60,12 +70,19 @@ namespace ValheimAdminForge.Tests
         }
 
         [Fact]
-        public void ItemsAndEffects_ComeOutVanillaOrModded_WithTheOwningMod()
+        public void ItemsEffectsAndCreatures_ComeOutVanillaOrModded_WithTheOwningMod()
         {
+            // The diagnostic logs the owners once per run, at the first Awake.
+            foreach (string flag in new[] { "_itemsLogged", "_creaturesLogged" })
+                typeof(ModAttributionDiagnostic).GetField(flag, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             try
             {
-                using (new TestWorld(beforeBoot: OtherMod.Install))
+                using (var w = new TestWorld(beforeBoot: OtherMod.Install))
                 {
+                    Assert.Contains("Info: Admin Forge: mod-attribution check — ObjectDB.Awake patched by: com.lansafen.valheimadminforge, test.othermod", w.Log);
+                    CreatureEntry beast = CreatureCatalog.ByPrefab("OtherBeast");
+                    Assert.Equal((false, "Other Mod"), (beast.IsVanilla, beast.ModName));
+
                     ItemEntry wood = ItemCatalog.ByPrefab("Wood");
                     Assert.Equal((ItemOrigin.Vanilla, "", "Wood", ItemCategory.Resources), (wood.Origin, wood.ModName, wood.DisplayName, wood.Category));
                     ItemEntry sword = ItemCatalog.ByPrefab("OtherSword");
