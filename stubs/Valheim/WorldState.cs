@@ -76,6 +76,11 @@ public static class WorldState
         {
             sb.AppendLine("  " + F(d) + "m " + text);
         }
+        if (Chat.instance != null)
+        {
+            sb.AppendLine("chat:" + (Chat.instance.m_chatText.Length > 0 ? "\n  " + Chat.instance.m_chatText.Replace("\n", "\n  ") : ""));
+            sb.AppendLine("bubbles: " + string.Join(", ", Chat.instance.m_worldTexts.Select(t => t.m_textMeshField.text)));
+        }
         if (net != null)
         {
             sb.AppendLine("players: " + string.Join(", ", net.GetPlayerList().Select(p => p.m_name + " " + p.m_host + " " + P(p.m_position))));
