@@ -16,12 +16,15 @@ namespace ValheimAdminForge.Tests
         }
 
         [Fact]
-        public void Teleport_ToCoordinates_MovesThePlayer()
+        public void Teleport_ToCoordinates_InstantOrThroughTheLoadingScreen()
         {
             using (new TestWorld())
             {
                 AdminRpc.Send("teleport", TeleportCommand.BuildArgs(ZDOID.None, 0, new Vector3(100f, 30f, -50f), ZDOID.None, true));
-                Assert.Equal(new Vector3(100f, 30f, -50f), TestWorld.Me.transform.position);
+                Assert.Equal((new Vector3(100f, 30f, -50f), 0), (TestWorld.Me.transform.position, TestWorld.Me.m_distantTeleports));
+                // Not instant: the move goes through the loading screen.
+                AdminRpc.Send("teleport", TeleportCommand.BuildArgs(ZDOID.None, 0, new Vector3(-10f, 30f, 20f), ZDOID.None, false));
+                Assert.Equal((new Vector3(-10f, 30f, 20f), 1), (TestWorld.Me.transform.position, TestWorld.Me.m_distantTeleports));
             }
         }
 

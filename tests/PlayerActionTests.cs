@@ -17,7 +17,7 @@ namespace ValheimAdminForge.Tests
         private static float Level(Skills.SkillType t) => TestWorld.Me.GetSkills().GetSkillLevel(t);
 
         [Fact]
-        public void PlayersTab_GodAndKillEnemiesInTheTypedRadius()
+        public void PlayersTab_GodKillEnemiesInTheTypedRadiusAndFreefly()
         {
             using (new TestWorld())
             {
@@ -27,9 +27,11 @@ namespace ValheimAdminForge.Tests
                 EngineLoop.Type(6, "12");
                 EngineLoop.Click("God");
                 EngineLoop.Click("Kill enemies");
-                TestWorld.Frames(5);
+                EngineLoop.Click("Freefly (local)");
+                TestWorld.Frames(6);
 
                 Assert.True(TestWorld.Me.InGodMode());
+                Assert.True(GameCamera.InFreeFly());
                 Assert.Null(Creature("Boar"));
                 Assert.NotNull(Creature("Deer"));
                 Assert.NotNull(Creature("Wolf"));
