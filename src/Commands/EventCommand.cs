@@ -84,13 +84,7 @@ namespace ValheimAdminForge.Commands
                     return false;
                 }
 
-                // Typed coordinates are used as given; other modes resolve a position, with a
-                // ZDOID only in Target mode.
-                if(anchorMode == AnchorMode.Coords)
-                {
-                    pos = coords;
-                }
-                else if(!Targeting.RefPos(in ctx, anchorMode == AnchorMode.Target ? anchor : ZDOID.None, out pos))
+                if(!Targeting.AnchorPos(in ctx, anchorMode, anchor, coords, out pos))
                 {
                     error = "the anchor position isn't available";
                     return false;

@@ -81,14 +81,9 @@ namespace ValheimAdminForge.Commands
             if(!CmdValidate.Finite(health) || health < 0f) health = 0f;
             if(!CmdValidate.Finite(scatter) || scatter < 0f) scatter = 0f;
 
-            // Same anchor resolution as EventCommand: typed coordinates as given, otherwise the
-            // sender's or the target's position.
+            // Same anchor resolution as EventCommand.
             Vector3 pos;
-            if(anchorMode == AnchorMode.Coords)
-            {
-                pos = coords;
-            }
-            else if(!Targeting.RefPos(in ctx, anchorMode == AnchorMode.Target ? anchor : ZDOID.None, out pos))
+            if(!Targeting.AnchorPos(in ctx, anchorMode, anchor, coords, out pos))
             {
                 error = "the anchor position isn't available";
                 return false;

@@ -37,6 +37,18 @@ namespace ValheimAdminForge.Net
             return false;
         }
 
+        // Position for a Me / Target / Coords choice: typed coordinates are used as given; other modes
+        // resolve a position, with a ZDOID only in Target mode.
+        public static bool AnchorPos(in AdminRequestContext ctx, AnchorMode mode, ZDOID anchor, Vector3 coords, out Vector3 pos)
+        {
+            if (mode == AnchorMode.Coords)
+            {
+                pos = coords;
+                return true;
+            }
+            return RefPos(in ctx, mode == AnchorMode.Target ? anchor : ZDOID.None, out pos);
+        }
+
         // `anchor` NONE → the sender themselves (server RPC handler) or the host/single player.
         public static bool RefPos(in AdminRequestContext ctx, ZDOID anchor, out Vector3 pos)
         {
