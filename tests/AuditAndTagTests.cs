@@ -140,6 +140,11 @@ namespace ValheimAdminForge.Tests
                 Player annProxy = Player.GetAllPlayers().Single(p => p != TestWorld.Me);
                 Assert.Equal("<color=#00FF00>[MOD]</color> Ann", annProxy.GetHoverName());
                 Assert.Equal("<color=#FFFFFF>[ADMIN]</color> Admin", TestWorld.Me.GetHoverName());
+
+                // A player who joins later gets the unchanged table on the next poll.
+                Remote cid = TestWorld.Join("Steam_76561198000000004", "Cid", Vector3.zero);
+                Assert.True(TestWorld.RunUntil(() => TagTables(cid).Any(), 2.5f));
+                Assert.Equal(TagTables(ann).Last(), TagTables(cid).Last());
             }
             finally { FreshTagState(); }   // no tags left for later tests
         }

@@ -112,14 +112,16 @@ namespace ValheimAdminForge.Tests
             {
                 TestWorld.OpenTab("Creatures");
                 EngineLoop.Type(1, "Deer");
-                TestWorld.Frames(1);
+                EngineLoop.Type(2, "2");
+                EngineLoop.Type(2, "2a");   // not a number: the last good count stays
+                TestWorld.Frames(3);
                 EngineLoop.Click("Spawn");
                 TestWorld.Frames(1);
-                Console.WriteLine(EngineLoop.Screen);
-                Assert.Equal(2, Creatures().Count(n => n == "Deer"));
-                Assert.Contains("TopLeft: Spawned 1x Deer", TestWorld.Messages);
-                Assert.Contains("[Spawn 1x  (lvl 1)]", EngineLoop.Screen);
+                Assert.Equal(3, Creatures().Count(n => n == "Deer"));
+                Assert.Contains("TopLeft: Spawned 2x Deer", TestWorld.Messages);
+                Assert.Contains("[Spawn 2x  (lvl 1)]", EngineLoop.Screen);
                 EngineLoop.Type(1, "");
+                EngineLoop.Type(2, "1");
                 TestWorld.OpenTab("Items");
             }
         }

@@ -45,10 +45,28 @@ namespace ValheimAdminForge.Tests
                 Seconds(3);
                 Assert.True(me.GetHealth() >= after);
 
+                // With Ann picked, Apply to me still goes to me; once the filter hides her, a click on Self picks Self.
+                Remote ann = TestWorld.Join("Steam_76561198000000002", "Ann", Vector3.zero);
+                TestWorld.Frames(2);
+                EngineLoop.Click("Ann");
+                EngineLoop.Click("Poisoned   V · Poison · poison");
+                EngineLoop.Click("Apply to me");
+                EngineLoop.Type(4, "zzz");
+                TestWorld.Frames(5);
+                Assert.True(me.GetSEMan().HaveStatusEffect(Poison));
+                Assert.Contains("Target  #4:\"zzz\"  {Self}", EngineLoop.Screen);
+                EngineLoop.Click("Self");
+                EngineLoop.Click("Clear");
+                TestWorld.Frames(3);
+                Assert.False(me.GetSEMan().HaveStatusEffect(Poison));
+                ann.Rpc.Update();
+                Assert.DoesNotContain(ann.Received, r => r.Name == "VAF_Exec");
+
                 // The tab keeps its state across worlds: leave it as the next test expects it.
                 EngineLoop.Type(1, "");
                 EngineLoop.Type(2, "0");
                 EngineLoop.Type(3, "0");
+                EngineLoop.Type(4, "");
                 EngineLoop.Click("Items");
                 TestWorld.Frames(4);
             }

@@ -38,10 +38,9 @@ namespace ValheimAdminForge.Diagnostics
                     Prepare(t, m.Name, m.MethodHandle);
                 }
                 foreach (ConstructorInfo c in t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic |
-                                                                BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
+                                                                BindingFlags.Instance | BindingFlags.DeclaredOnly))
                     Prepare(t, ".ctor", c.MethodHandle);
-                // Static constructors are not included in GetConstructors' result here, so they
-                // are prepared separately.
+                // Instance constructors only above; the type initializer is prepared once, here.
                 if (t.TypeInitializer != null) Prepare(t, ".cctor", t.TypeInitializer.MethodHandle);
             }
             sw.Stop();

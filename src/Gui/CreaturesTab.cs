@@ -193,14 +193,11 @@ namespace ValheimAdminForge.Gui
 
         private static void RequestSpawn(string prefabName)
         {
-            // The count is parsed again from the text, so text that fails to parse becomes 0 and
-            // then 1, not the last good _count.
-            int.TryParse(_countText, out int c);
             // Health text that fails to parse becomes 0, which means the creature's own scaled
             // health.
             float.TryParse(_healthText, out float hp);
             float.TryParse(_scatterText, out float scat);
-            AdminRpc.Send("spawn_creature", SpawnCreatureCommand.BuildArgs(prefabName, Mathf.Max(1, c), _level,
+            AdminRpc.Send("spawn_creature", SpawnCreatureCommand.BuildArgs(prefabName, _count, _level,
                 _tamed, hp, scat, _where.ModeByte, _where.Anchor, _where.Coords));
         }
 

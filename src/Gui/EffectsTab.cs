@@ -117,13 +117,13 @@ namespace ValheimAdminForge.Gui
             GUILayout.EndHorizontal();
         }
 
-        private static void RequestApply(int nameHash, bool remove)
+        private static void RequestApply(int nameHash, bool remove, bool toMe = false)
         {
             // An unparsable or negative duration becomes 0, which the hint above treats as the
             // effect's default; the upper bound is 3600 s. Example: "9999" sends 3600.
             float dur = Parse(_durationText, 0f, 3600f);   // both are clamped before sending
             float power = Parse(_powerText, 0f, 100000f);
-            AdminRpc.Send("apply_effect", ApplyEffectCommand.BuildArgs(nameHash, TargetSelector.Current, dur, power, remove));
+            AdminRpc.Send("apply_effect", ApplyEffectCommand.BuildArgs(nameHash, toMe ? ZDOID.None : TargetSelector.Current, dur, power, remove));
         }
 
         private static float Parse(string text, float min, float max)
@@ -151,7 +151,7 @@ namespace ValheimAdminForge.Gui
                 GUILayout.Label("Category: " + (string.IsNullOrEmpty(selected.Category) ? "-" : selected.Category) + "    Duration: " + dur + "    Origin: " + origin, GuiStyles.Info);
                 GUILayout.FlexibleSpace();
                 GUILayout.BeginHorizontal();
-                if (GUILayout.Button("Apply to me", GUILayout.Width(110), GUILayout.Height(26f))) RequestApply(selected.NameHash, false);
+                if (GUILayout.Button("Apply to me", GUILayout.Width(110), GUILayout.Height(26f))) RequestApply(selected.NameHash, false, true);
                 if (GUILayout.Button("Remove", GUILayout.Width(90), GUILayout.Height(26f))) RequestApply(selected.NameHash, true);
                 GUILayout.EndHorizontal();
             }

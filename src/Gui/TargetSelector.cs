@@ -66,14 +66,13 @@ namespace ValheimAdminForge.Gui
 
             var currentIdx = Array.IndexOf(_ids, _selected);
             var displayIdx = _optIndex.IndexOf(currentIdx);
-            // If the selected player is filtered out, the grid highlights Self without changing
-            // the selection.
-            if (displayIdx < 0) displayIdx = 0;
+            // If the selected player is filtered out, displayIdx is -1 and the grid highlights
+            // nothing, so a click on Self is a changed pick too.
 
             var columns = Mathf.Clamp(_optLabels.Count, 1, 6);
             var picked = GUILayout.SelectionGrid(displayIdx, _optLabels.ToArray(), columns);
             // Only a changed pick updates the selection, so a filtered-out selection survives
-            // until the user clicks.
+            // until the user clicks any entry.
             if (picked != displayIdx && picked >= 0 && picked < _optIndex.Count)
                 _selected = _ids[_optIndex[picked]];
 

@@ -344,8 +344,13 @@ namespace ValheimAdminForge.Net
             PlayerTags.ServerReloadIfChanged();
             string signature;
             var pkg = PlayerTags.BuildBroadcast(out signature);
-            // A broadcast is sent only when the table's signature changed. Peers that join while
-            // the table is unchanged get no VAF_Tags until it changes.
+            // A broadcast is sent only when the table's signature changed. Every peer's character
+            // id joins the signature, so a peer that joins gets the table on the next poll.
+            foreach (var peer in zn.GetPeers())
+            {
+                signature += ";" + peer.m_characterID;
+            }
+
             if (pkg == null || !PlayerTags.SignatureChanged(signature))
             {
                 return;
