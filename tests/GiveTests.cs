@@ -73,6 +73,26 @@ namespace ValheimAdminForge.Tests
         }
 
         [Fact]
+        public void ItemsTab_WheelScrollsTheList_NewSearchPutsItBackAtTheTop()
+        {
+            using (new TestWorld())
+            {
+                TestWorld.OpenTab("Items");
+                Assert.Equal("Boar trophy", Rows().First());
+                for (int i = 0; i < 6; i++)
+                {
+                    EngineLoop.PressKey(KeyCode.PageDown);
+                    TestWorld.Frames(2);
+                }
+                Assert.Contains("Wood", Rows());
+                Assert.DoesNotContain("Boar trophy", Rows());
+
+                Input((null, 1, "x"), (null, 1, ""));
+                Assert.Equal("Boar trophy", Rows().First());
+            }
+        }
+
+        [Fact]
         public void Give_Rules_EmptyNameUnknownItemAndFullInventory()
         {
             using (new TestWorld())

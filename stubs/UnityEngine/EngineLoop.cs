@@ -121,6 +121,14 @@ namespace UnityEngine
                 }
             }
             Pass(gui, EventType.Layout);
+            // The stand-in's mouse wheel: a press of PageDown is one step down, PageUp one step up.
+            int wheel = (Input.GetKeyDown(KeyCode.PageDown) ? 1 : 0) - (Input.GetKeyDown(KeyCode.PageUp) ? 1 : 0);
+            if (wheel != 0)
+            {
+                Event.current.delta = new Vector2(0f, wheel);
+                Pass(gui, EventType.ScrollWheel);
+                Pass(gui, EventType.Layout);
+            }
             if (TryDequeue(out GuiAction a))
             {
                 GuiPass.Matched = false;

@@ -51,6 +51,9 @@ namespace UnityEngine
         public static Event current { get; } = new Event();
 
         public EventType type { get; set; } = EventType.Layout;
+
+        // ScrollWheel: y is the wheel steps, positive down.
+        public Vector2 delta { get; set; }
     }
 
     public class GUIContent
@@ -271,36 +274,37 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static void Label(string text, params GUILayoutOption[] options) => GuiPass.Label(text);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Label(text);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GuiPass.Label(content?.text);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Label(content?.text);
+        public static void Label(string text, params GUILayoutOption[] options) => GuiPass.Label(text, options);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Label(text, options);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GuiPass.Label(content?.text, options);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Label(content?.text, options);
 
-        public static bool Button(string text, params GUILayoutOption[] options) => GuiPass.Button(text, null);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Button(text, null);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GuiPass.Button(content?.text, content?.tooltip);
+        public static bool Button(string text, params GUILayoutOption[] options) => GuiPass.Button(text, null, options);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.Button(text, null, options);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GuiPass.Button(content?.text, content?.tooltip, options);
 
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => GuiPass.Button(content?.text, content?.tooltip);
+            => GuiPass.Button(content?.text, content?.tooltip, options);
 
-        public static string TextField(string text, params GUILayoutOption[] options) => GuiPass.TextField(text);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.TextField(text);
+        public static string TextField(string text, params GUILayoutOption[] options) => GuiPass.TextField(text, options);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GuiPass.TextField(text, options);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GuiPass.Toggle(value, text, null);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GuiPass.Toggle(value, text, null, options);
 
         public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options)
-            => GuiPass.Toggle(value, content?.text, content?.tooltip);
+            => GuiPass.Toggle(value, content?.text, content?.tooltip, options);
 
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GuiPass.Choice(selected, texts);
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GuiPass.Choice(selected, texts, options);
 
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options)
-            => GuiPass.Choice(selected, texts);
+            => GuiPass.Choice(selected, texts, options);
 
-        public static void BeginHorizontal(params GUILayoutOption[] options) => GuiPass.BeginHorizontal();
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiPass.BeginHorizontal();
+        public static void BeginHorizontal(params GUILayoutOption[] options) => GuiPass.BeginHorizontal(options);
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiPass.BeginHorizontal(options);
         public static void EndHorizontal() => GuiPass.EndHorizontal();
 
-        // Vertical groups, scroll views and spaces shape nothing on the text screen.
+        // Vertical groups shape nothing on the text screen; scroll views and spaces only measure
+        // heights, so the mouse wheel can move a scroll view within what it holds.
         public static void BeginVertical(params GUILayoutOption[] options)
         {
         }
@@ -313,15 +317,12 @@ namespace UnityEngine
         {
         }
 
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
+            => GuiPass.BeginScrollView(scrollPosition, options);
 
-        public static void EndScrollView()
-        {
-        }
+        public static void EndScrollView() => GuiPass.EndScrollView();
 
-        public static void Space(float pixels)
-        {
-        }
+        public static void Space(float pixels) => GuiPass.Space(pixels);
 
         public static void FlexibleSpace()
         {
@@ -360,6 +361,21 @@ namespace UnityEngine
         internal static string HoverText;
         internal static int HoverOccurrence;
 
+        // The wheel moves a scroll view this many pixels per step; a line without a Height option
+        // counts this high.
+        internal const float PixelsPerWheelStep = 100f;
+        internal const float DefaultLineHeight = 22f;
+
+        // Scroll views in drawing order: content and view heights measured in the last Layout
+        // pass. Only the open (outermost) scroll view measures, at its own horizontal depth.
+        private static readonly List<Vector2> s_scrollSizes = new List<Vector2>();
+        private static int s_scrollIndex;
+        private static int s_scrollOpen;
+        private static int s_scrollDepth;
+        private static float s_content;
+        private static float s_view;
+        private static float s_line;
+
         // Rich-text tags stripped, then trimmed.
         internal static string Visible(string text) => text == null ? "" : s_tags.Replace(text, "").Trim();
 
@@ -376,6 +392,11 @@ namespace UnityEngine
             s_lines.Clear();
             s_parts.Clear();
             s_depth = s_fields = s_clickSeen = s_hoverSeen = 0;
+            s_scrollIndex = s_scrollOpen = 0;
+            if (type == EventType.Layout)
+            {
+                s_scrollSizes.Clear();
+            }
             GUI.tooltip = "";
         }
 
@@ -392,14 +413,102 @@ namespace UnityEngine
             s_depth = 0;
         }
 
-        internal static void BeginHorizontal() => s_depth++;
+        internal static void BeginHorizontal(GUILayoutOption[] options)
+        {
+            // A line in the open scroll view is as high as its Height option or its highest control.
+            if (s_scrollOpen > 0 && s_depth == s_scrollDepth)
+            {
+                s_line = Height(options, 0f);
+            }
+            else
+            {
+                Measure(options, 0f);
+            }
+            s_depth++;
+        }
 
         internal static void EndHorizontal()
         {
-            if (s_depth > 0 && --s_depth == 0)
+            if (s_depth == 0)
+            {
+                return;
+            }
+            if (--s_depth == 0)
             {
                 Flush();
             }
+            if (s_scrollOpen > 0 && s_depth == s_scrollDepth)
+            {
+                s_content += s_line > 0f ? s_line : DefaultLineHeight;
+            }
+        }
+
+        // A ScrollWheel event moves the first scroll view drawn, between its top and the end of
+        // what it held in the last Layout pass, and is then used up.
+        internal static Vector2 BeginScrollView(Vector2 position, GUILayoutOption[] options)
+        {
+            int index = s_scrollIndex++;
+            if (s_scrollOpen++ > 0)
+            {
+                return position;
+            }
+            s_scrollDepth = s_depth;
+            s_content = 0f;
+            s_view = Height(options, 0f);
+            if (Event.current.type == EventType.ScrollWheel && index < s_scrollSizes.Count)
+            {
+                Vector2 size = s_scrollSizes[index];
+                position.y = Mathf.Clamp(position.y + Event.current.delta.y * PixelsPerWheelStep, 0f, Mathf.Max(0f, size.x - size.y));
+                Event.current.type = EventType.Used;
+            }
+            return position;
+        }
+
+        internal static void EndScrollView()
+        {
+            if (s_scrollOpen > 0 && --s_scrollOpen == 0 && Event.current.type == EventType.Layout)
+            {
+                s_scrollSizes.Add(new Vector2(s_content, s_view));
+            }
+        }
+
+        internal static void Space(float pixels)
+        {
+            if (s_scrollOpen > 0 && s_depth == s_scrollDepth)
+            {
+                s_content += pixels;
+            }
+        }
+
+        // A laid-out control (options not null) in the open scroll view: a line of its own, or as
+        // high as the line holding it.
+        private static void Measure(GUILayoutOption[] options, float fallback)
+        {
+            if (options == null || s_scrollOpen == 0 || s_depth < s_scrollDepth)
+            {
+                return;
+            }
+            float h = Height(options, fallback);
+            if (s_depth == s_scrollDepth)
+            {
+                s_content += h;
+            }
+            else
+            {
+                s_line = Mathf.Max(s_line, h);
+            }
+        }
+
+        private static float Height(GUILayoutOption[] options, float fallback)
+        {
+            foreach (GUILayoutOption o in options ?? new GUILayoutOption[0])
+            {
+                if (o.Kind == "Height")
+                {
+                    return o.Value;
+                }
+            }
+            return fallback;
         }
 
         internal static int BeginWindow(string title)
@@ -417,25 +526,32 @@ namespace UnityEngine
             s_depth = depth;
         }
 
-        internal static void Label(string text) => Emit(Visible(text));
-
-        internal static bool Button(string text, string tooltip)
+        internal static void Label(string text, GUILayoutOption[] options = null)
         {
+            Measure(options, DefaultLineHeight);
+            Emit(Visible(text));
+        }
+
+        internal static bool Button(string text, string tooltip, GUILayoutOption[] options = null)
+        {
+            Measure(options, DefaultLineHeight);
             string v = Visible(text);
             Emit("[" + v + "]");
             return Hit(v, tooltip);
         }
 
-        internal static bool Toggle(bool value, string text, string tooltip)
+        internal static bool Toggle(bool value, string text, string tooltip, GUILayoutOption[] options)
         {
+            Measure(options, DefaultLineHeight);
             string v = Visible(text);
             Emit(((value ? "[x] " : "[ ] ") + v).TrimEnd());
             return Hit(v, tooltip) ? !value : value;
         }
 
         // Toolbar and SelectionGrid: a clicked entry becomes the result.
-        internal static int Choice(int selected, string[] texts)
+        internal static int Choice(int selected, string[] texts, GUILayoutOption[] options)
         {
+            Measure(options, DefaultLineHeight);
             texts = texts ?? new string[0];
             var shown = new string[texts.Length];
             int result = selected;
@@ -453,8 +569,9 @@ namespace UnityEngine
         }
 
         // Fields are numbered from 1 in drawing order in every pass.
-        internal static string TextField(string text)
+        internal static string TextField(string text, GUILayoutOption[] options)
         {
+            Measure(options, DefaultLineHeight);
             int n = ++s_fields;
             if (Event.current.type == EventType.KeyDown && n == TypeField)
             {
