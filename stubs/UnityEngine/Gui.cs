@@ -366,10 +366,11 @@ namespace UnityEngine
         internal const float PixelsPerWheelStep = 100f;
         internal const float DefaultLineHeight = 22f;
 
-        // Scroll views in drawing order: content and view heights measured in the last Layout
-        // pass. Only the open (outermost) scroll view measures, at its own horizontal depth.
-        private static readonly List<Vector2> s_scrollSizes = new List<Vector2>();
-        private static int s_scrollIndex;
+        // Content and view heights of the first scroll view drawn in the last Layout pass, the one
+        // a ScrollWheel event goes to. Only the open (outermost) scroll view measures, at its own
+        // horizontal depth.
+        private static Vector2 s_firstScrollSize;
+        private static int s_scrollCount;
         private static int s_scrollOpen;
         private static int s_scrollDepth;
         private static float s_content;
@@ -392,11 +393,7 @@ namespace UnityEngine
             s_lines.Clear();
             s_parts.Clear();
             s_depth = s_fields = s_clickSeen = s_hoverSeen = 0;
-            s_scrollIndex = s_scrollOpen = 0;
-            if (type == EventType.Layout)
-            {
-                s_scrollSizes.Clear();
-            }
+            s_scrollCount = s_scrollOpen = 0;
             GUI.tooltip = "";
         }
 
@@ -447,17 +444,17 @@ namespace UnityEngine
         // what it held in the last Layout pass, and is then used up.
         internal static Vector2 BeginScrollView(Vector2 position, GUILayoutOption[] options)
         {
-            int index = s_scrollIndex++;
             if (s_scrollOpen++ > 0)
             {
                 return position;
             }
+            s_scrollCount++;
             s_scrollDepth = s_depth;
             s_content = 0f;
             s_view = Height(options, 0f);
-            if (Event.current.type == EventType.ScrollWheel && index < s_scrollSizes.Count)
+            if (Event.current.type == EventType.ScrollWheel)
             {
-                Vector2 size = s_scrollSizes[index];
+                Vector2 size = s_firstScrollSize;
                 position.y = Mathf.Clamp(position.y + Event.current.delta.y * PixelsPerWheelStep, 0f, Mathf.Max(0f, size.x - size.y));
                 Event.current.type = EventType.Used;
             }
@@ -466,9 +463,9 @@ namespace UnityEngine
 
         internal static void EndScrollView()
         {
-            if (s_scrollOpen > 0 && --s_scrollOpen == 0 && Event.current.type == EventType.Layout)
+            if (s_scrollOpen > 0 && --s_scrollOpen == 0 && Event.current.type == EventType.Layout && s_scrollCount == 1)
             {
-                s_scrollSizes.Add(new Vector2(s_content, s_view));
+                s_firstScrollSize = new Vector2(s_content, s_view);
             }
         }
 
@@ -501,7 +498,7 @@ namespace UnityEngine
 
         private static float Height(GUILayoutOption[] options, float fallback)
         {
-            foreach (GUILayoutOption o in options ?? new GUILayoutOption[0])
+            foreach (GUILayoutOption o in options)
             {
                 if (o.Kind == "Height")
                 {
