@@ -344,13 +344,8 @@ namespace ValheimAdminForge.Net
             PlayerTags.ServerReloadIfChanged();
             string signature;
             var pkg = PlayerTags.BuildBroadcast(out signature);
-            // A broadcast is sent only when the table's signature changed. Every peer's character
-            // id joins the signature, so a peer that joins gets the table on the next poll.
-            foreach (var peer in zn.GetPeers())
-            {
-                signature += ";" + peer.m_characterID;
-            }
-
+            // A broadcast is sent only when the table's signature changed. The signature lists
+            // every peer with a character, so a peer that joins gets the table on the next poll.
             if (pkg == null || !PlayerTags.SignatureChanged(signature))
             {
                 return;

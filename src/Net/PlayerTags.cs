@@ -122,6 +122,7 @@ namespace ValheimAdminForge.Net
             }
 
             var entries = new List<KeyValuePair<ZDOID, Tag>>();
+            var sb = new StringBuilder();
             foreach (var peer in zn.GetPeers())
             {
                 // Peers without a spawned character have nothing a tag could attach to.
@@ -129,6 +130,10 @@ namespace ValheimAdminForge.Net
                 {
                     continue;
                 }
+
+                // Every peer with a character is in the signature, tagged or not, so a new one
+                // changes it.
+                sb.Append(peer.m_characterID).Append(';');
 
                 var hostName = peer.m_socket?.GetHostName();
                 if (string.IsNullOrEmpty(hostName))
@@ -165,7 +170,6 @@ namespace ValheimAdminForge.Net
                 }
             }
 
-            var sb = new StringBuilder();
             var pkg = new ZPackage();
             // The count comes first; ClientReceive reads exactly this many triples of id, text and
             // colour.
