@@ -72,9 +72,14 @@ namespace ValheimAdminForge
         // resolve is logged and skipped while the rest are still applied.
         private void PatchAllTolerant()
         {
-            var harmonyType = typeof(Plugin).Assembly.GetTypes();
+            System.Type[] harmonyType;
+            try { harmonyType = typeof(Plugin).Assembly.GetTypes(); }
+            // Types that fail to load come back null; the rest are still patched, and BindProbe
+            // lists the failures.
+            catch (System.Reflection.ReflectionTypeLoadException e) { harmonyType = e.Types; }
             foreach (var type in harmonyType)
             {
+                if (type == null) continue;
                 // Classes without a HarmonyPatch attribute are skipped; the inherit flag also
                 // counts attributes from base classes.
                 if (type.GetCustomAttributes(typeof(HarmonyPatch), inherit: true).Length == 0) continue;

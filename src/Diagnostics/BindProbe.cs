@@ -27,8 +27,19 @@ namespace ValheimAdminForge.Diagnostics
             var sw = Stopwatch.StartNew();
             // Preparing each method forces the JIT to resolve the game members it references. A
             // missing member throws here instead of at first use.
-            foreach (Type t in typeof(Plugin).Assembly.GetTypes())
+            Type[] types;
+            try { types = typeof(Plugin).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e)
             {
+                // A type whose base or layout names a removed game type doesn't load: it is a broken
+                // binding too, and the types that did load are still probed.
+                types = e.Types;
+                foreach (Exception le in e.LoaderExceptions)
+                    Failures.Add($"type load: {le?.GetType().Name}: {le?.Message}");
+            }
+            foreach (Type t in types)
+            {
+                if (t == null) continue; // failed to load, listed above
                 if (t.IsGenericTypeDefinition) continue; // can't prepare the open definition
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic |
                                                       BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))

@@ -170,9 +170,8 @@ namespace ValheimAdminForge.Gui
                 // index 0 keeps all.
                 if (_originIdx == 1 && !e.IsVanilla) continue;
                 if (_originIdx == 2 && e.IsVanilla) continue;
-                // The mod filter is an exact, case-sensitive match, while the picker list is
-                // deduplicated ignoring case.
-                if (_originIdx == 2 && _modFilter.Length > 0 && e.ModName != _modFilter) continue;
+                // The mod filter ignores case, as the picker list is deduplicated ignoring case.
+                if (_originIdx == 2 && _modFilter.Length > 0 && !string.Equals(e.ModName, _modFilter, StringComparison.OrdinalIgnoreCase)) continue;
                 int score = 0;
                 // A negative score means no match; scores stay parallel to outList, one per added
                 // entry.
