@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace ValheimAdminForge.Catalog
 {
     // Resolves which mod a prefab or status effect came from. Jotunn's registry is checked first. After that comes

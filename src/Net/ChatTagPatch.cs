@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using ValheimAdminForge.Net;
 using UnityEngine;
 
 namespace ValheimAdminForge.Net
