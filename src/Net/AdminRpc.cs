@@ -26,7 +26,7 @@ namespace ValheimAdminForge.Net
         /// Requests must carry exactly this number; TryAuthorizeAndExec rejects any other value,
         /// higher or lower. It is also the first field of the hello package.
         /// </summary>
-        private const int MinProtocolVersion = 2;
+        private const int ProtocolVersion = 2;
         /// <summary>
         /// Compared by exact string equality with the client's version in OnHello, so any
         /// difference, including a suffix, counts as a mismatch.
@@ -138,7 +138,7 @@ namespace ValheimAdminForge.Net
 
             var pkg = new ZPackage();
             // Protocol version; the server rejects the request when it differs.
-            pkg.Write(2);
+            pkg.Write(ProtocolVersion);
             pkg.Write(command);
             pkg.Write(args);
             // Starts the response timeout; OnResponse resets it to -1. A second request sent
@@ -159,9 +159,8 @@ namespace ValheimAdminForge.Net
             // The local context goes through the same version, admin and validation checks as a
             // remote request; the peer id of 0 counts as the listen host here and downstream.
             var ctx = AdminGuard.LocalHostContext();
-            // Version 2 is passed as a literal and has to match MinProtocolVersion, like the one
-            // written in Send.
-            if (!TryAuthorizeAndExec(ctx, 2, command, args, out error))
+            // The same version Send writes, so a local request always passes the version check.
+            if (!TryAuthorizeAndExec(ctx, ProtocolVersion, command, args, out error))
             {
                 // Only failures get a toast here; a local success shows nothing.
                 Toast($"Admin Forge: {error}");
@@ -250,10 +249,9 @@ namespace ValheimAdminForge.Net
             {
                 // All three flags drop together, so a reconnect shows the panel only after the new
                 // server answers the hello again.
-                var notConnectedToServer = false;
-                _serverSaysAdmin = notConnectedToServer;
-                _helloAnswered = notConnectedToServer;
-                _helloSent = notConnectedToServer; // next (re)connection gets another hello
+                _serverSaysAdmin = false;
+                _helloAnswered = false;
+                _helloSent = false; // next (re)connection gets another hello
                 // Not connected and not the server: tags received earlier are stale.
                 if (ZNet.instance == null || !ZNet.instance.IsServer())
                 {
@@ -269,7 +267,7 @@ namespace ValheimAdminForge.Net
             {
                 var pkg = new ZPackage();
                 // This field is read back as "protocol" in OnHello.
-                pkg.Write(MinProtocolVersion);
+                pkg.Write(ProtocolVersion);
                 // The server compares this string exactly against its own PluginVersion.
                 pkg.Write(PluginVersion);
                 serverRpc.Invoke("VAF_Hello", new object[] { pkg });
@@ -515,9 +513,9 @@ namespace ValheimAdminForge.Net
         {
             error = null;
             // Exact equality: both older and newer clients are refused.
-            if (version != MinProtocolVersion)
+            if (version != ProtocolVersion)
             {
-                error = $"protocol mismatch (server {MinProtocolVersion}, client {version})";
+                error = $"protocol mismatch (server {ProtocolVersion}, client {version})";
                 return false;
             }
 
