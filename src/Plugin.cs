@@ -72,12 +72,12 @@ namespace ValheimAdminForge
         // resolve is logged and skipped while the rest are still applied.
         private void PatchAllTolerant()
         {
-            System.Type[] harmonyType;
-            try { harmonyType = typeof(Plugin).Assembly.GetTypes(); }
+            System.Type[] types;
+            try { types = typeof(Plugin).Assembly.GetTypes(); }
             // Types that fail to load come back null; the rest are still patched, and BindProbe
             // lists the failures.
-            catch (System.Reflection.ReflectionTypeLoadException e) { harmonyType = e.Types; }
-            foreach (var type in harmonyType)
+            catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
+            foreach (var type in types)
             {
                 if (type == null) continue;
                 // Classes without a HarmonyPatch attribute are skipped; the inherit flag also

@@ -81,7 +81,7 @@ namespace ValheimAdminForge.Commands
             // Same field order as BuildArgs. The target ZDOID is read only to advance past it, and
             // the effect goes to the local player.
             int nameHash = args.ReadInt();
-            var target = args.ReadZDOID();
+            args.ReadZDOID();
             float duration = args.ReadSingle();
             float power = args.ReadSingle();
             bool remove = args.ReadBool();
