@@ -88,7 +88,7 @@ namespace ValheimAdminForge.Gui
             // in the key.
             if (_list.KeyChanged(key)) _list.Rebuild(delegate(List<CreatureEntry> o) { Fill(entries, filter, o); });
             GUILayout.Label(string.Format("{0} / {1} creatures", _list.Count, entries.Count));
-            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(474f), ref _list.Scroll, DrawRow);
+            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(TabLayout.CreaturesReserve), ref _list.Scroll, DrawRow);
 
             DrawDetailPanel();
             DrawDespawnBlock();

@@ -68,7 +68,7 @@ namespace ValheimAdminForge.Gui
                 _list.Rebuild(m => Fill(entries, filter, m));
 
             GUILayout.Label(_list.Count + " / " + entries.Count + " effects");
-            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(423f), ref _list.Scroll, DrawRow);
+            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(TabLayout.EffectsReserve), ref _list.Scroll, DrawRow);
             DrawDetailPanel();
 
             // The origin toolbar result is stored only after the whole tab has drawn, so every
@@ -121,8 +121,8 @@ namespace ValheimAdminForge.Gui
         {
             // An unparsable or negative duration becomes 0, which the hint above treats as the
             // effect's default; the upper bound is 3600 s. Example: "9999" sends 3600.
-            float dur = Parse(_durationText, 0f, 3600f);   // both are clamped before sending
-            float power = Parse(_powerText, 0f, 100000f);
+            float dur = Parse(_durationText, 0f, ApplyEffectCommand.MaxDuration);   // both are clamped before sending
+            float power = Parse(_powerText, 0f, ApplyEffectCommand.MaxPower);
             AdminRpc.Send("apply_effect", ApplyEffectCommand.BuildArgs(nameHash, toMe ? ZDOID.None : TargetSelector.Current, dur, power, remove));
         }
 

@@ -12,8 +12,8 @@ namespace ValheimAdminForge.Gui
     internal static class EventsTab
     {
         private const float RowHeight = 28f;
-        private const byte OpStart = 0;
-        private const byte OpStop = 1;
+        private const byte OpStart = EventCommand.OpStartAt;
+        private const byte OpStop = EventCommand.OpStop;
 
         private static string _search = "";
         private static string _selectedName;
@@ -45,7 +45,7 @@ namespace ValheimAdminForge.Gui
                 _list.Rebuild(m => Fill(entries, filter, m));
 
             GUILayout.Label(_list.Count + " / " + entries.Count + " events");
-            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(340f), ref _list.Scroll, DrawRow);
+            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(TabLayout.EventsReserve), ref _list.Scroll, DrawRow);
             DrawDetailPanel();
         }
 

@@ -100,7 +100,7 @@ namespace ValheimAdminForge.Gui
             }
 
             GUILayout.Label($"{_list.Count} / {entries.Count} items");
-            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(438f), ref _list.Scroll, DrawRow);
+            ScrollList.Draw(_list.Matches, RowHeight, TabLayout.ListHeight(TabLayout.ItemsReserve), ref _list.Scroll, DrawRow);
             DrawDetailPanel();
             // Applied last, so the new origin takes effect from the next frame onward.
             _originIdx = newOrigin;

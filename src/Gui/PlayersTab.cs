@@ -110,11 +110,11 @@ namespace ValheimAdminForge.Gui
                 if (GUILayout.Button(
                         new GUIContent("Go to", "Teleport yourself to this player."),
                         GUILayout.Width(58), GUILayout.Height(24)))
-                    Send(ZDOID.None, 1, Vector3.zero, p.CharacterId);
+                    Send(ZDOID.None, TeleportCommand.ModePlayer, Vector3.zero, p.CharacterId);
                 if (GUILayout.Button(
                         new GUIContent("Bring", "Teleport this player to you."),
                         GUILayout.Width(58), GUILayout.Height(24)))
-                    Send(p.CharacterId, 1, Vector3.zero, ZDOID.None);
+                    Send(p.CharacterId, TeleportCommand.ModePlayer, Vector3.zero, ZDOID.None);
                 // The character id makes each row's confirm key distinct, so arming Kick on one
                 // row never fires Kick on another.
                 var rowConfirmId = p.CharacterId.ToString();
@@ -153,7 +153,7 @@ namespace ValheimAdminForge.Gui
                 // instead of aborting.
                 float.TryParse(_x, out var fx); float.TryParse(_y, out var fy); float.TryParse(_z, out var fz);
                 // Mode 0 means plain coordinates, with no anchor.
-                Send(TargetSelector.Current, 0, new Vector3(fx, fy, fz), ZDOID.None);
+                Send(TargetSelector.Current, TeleportCommand.ModeCoords, new Vector3(fx, fy, fz), ZDOID.None);
             }
             GUILayout.EndHorizontal();
         }

@@ -66,10 +66,10 @@ namespace ValheimAdminForge.Gui
             _todText = GUILayout.TextField(_todText, GUILayout.Width(50), GUILayout.Height(22));
             GUILayout.Label("<color=" + GuiStyles.DimColor + ">0..1</color>", GuiStyles.Info, GUILayout.Width(40));
             // A failed parse leaves v at 0. Clamp01 keeps the value in 0..1, so "2" is sent as 1.
-            if (Btn("Set", 50)) { float v; float.TryParse(_todText, out v); Env(0, Mathf.Clamp01(v), 0, "", false); }
+            if (Btn("Set", 50)) { float v; float.TryParse(_todText, out v); Env(EnvCommand.OpTod, Mathf.Clamp01(v), 0, "", false); }
             // -1 is outside the 0..1 range that Set can send, and it marks the override as
             // cleared.
-            if (Btn("Clear", 56)) Env(0, -1f, 0, "", false);
+            if (Btn("Clear", 56)) Env(EnvCommand.OpTod, -1f, 0, "", false);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal("box");
@@ -81,8 +81,8 @@ namespace ValheimAdminForge.Gui
             // Clicking the name only advances the index. FilteredEnv wraps it, so clicking past
             // the last match returns to the first.
             if (GUILayout.Button(match ?? "(no match)", GUILayout.Width(160), GUILayout.Height(22)) && match != null) _envIdx++;
-            if (Btn("Set", 50) && match != null) Env(1, 0, 0, match, false);
-            if (Btn("Clear", 56)) Env(1, 0, 0, "", false);
+            if (Btn("Set", 50) && match != null) Env(EnvCommand.OpEnv, 0, 0, match, false);
+            if (Btn("Clear", 56)) Env(EnvCommand.OpEnv, 0, 0, "", false);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal("box");
@@ -93,9 +93,9 @@ namespace ValheimAdminForge.Gui
             _windIntensity = GUILayout.TextField(_windIntensity, GUILayout.Width(44), GUILayout.Height(22));
             // Either field failing to parse sends 0 for it. Only the power is clamped to 0..1. The
             // angle is sent as typed.
-            if (Btn("Set", 50)) { float a, p; float.TryParse(_windAngle, out a); float.TryParse(_windIntensity, out p); Env(2, a, Mathf.Clamp01(p), "", false); }
+            if (Btn("Set", 50)) { float a, p; float.TryParse(_windAngle, out a); float.TryParse(_windIntensity, out p); Env(EnvCommand.OpWind, a, Mathf.Clamp01(p), "", false); }
             // Power -1 is outside the 0..1 that Set can send, and it marks a reset.
-            if (Btn("Reset", 56)) Env(2, 0f, -1f, "", false);
+            if (Btn("Reset", 56)) Env(EnvCommand.OpWind, 0f, -1f, "", false);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal("box");
@@ -103,10 +103,10 @@ namespace ValheimAdminForge.Gui
             // Reads the local static flag, so this shows what this client currently has, not a
             // value queried from the server.
             GUILayout.Label("<color=" + GuiStyles.DimColor + ">currently " + (SpawnSystem.m_nospawn ? "OFF" : "ON") + "</color>", GuiStyles.Info, GUILayout.Width(120));
-            if (Btn("Enable", 66)) Env(3, 0f, 0f, "", false);
+            if (Btn("Enable", 66)) Env(EnvCommand.OpNoSpawn, 0f, 0f, "", false);
             // Op 3 carries its on/off state in the bool argument. True disables spawning and false
             // enables it.
-            if (Btn("Disable", 66)) Env(3, 0f, 0f, "", true);
+            if (Btn("Disable", 66)) Env(EnvCommand.OpNoSpawn, 0f, 0f, "", true);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal("box");
@@ -114,8 +114,8 @@ namespace ValheimAdminForge.Gui
             _skipSecs = GUILayout.TextField(_skipSecs, GUILayout.Width(60), GUILayout.Height(22));
             GUILayout.Label("sec", GUILayout.Width(28));
             // A failed parse sends 0 seconds.
-            if (Btn("Skip", 56)) { float sec; float.TryParse(_skipSecs, out sec); World(0, sec, ""); }
-            if (Btn("To morning", 92)) World(1, 0, "");
+            if (Btn("Skip", 56)) { float sec; float.TryParse(_skipSecs, out sec); World(WorldCommand.OpSkipTime, sec, ""); }
+            if (Btn("To morning", 92)) World(WorldCommand.OpMorning, 0, "");
             GUILayout.EndHorizontal();
 
             GUILayout.BeginVertical("box");
@@ -123,8 +123,8 @@ namespace ValheimAdminForge.Gui
             GUILayout.Label(new GUIContent("Global key", "Server world keys. Free text for boss / mod keys; use the picker below for the common toggles."), GUILayout.Width(90));
             _keyText = GUILayout.TextField(_keyText ?? "", GUILayout.Width(180), GUILayout.Height(22));
             // The free text is sent as typed, with no trimming or empty check.
-            if (Btn("Set key", 70)) World(2, 0, _keyText);
-            if (Btn("Remove", 70)) World(3, 0, _keyText);
+            if (Btn("Set key", 70)) World(WorldCommand.OpSetKey, 0, _keyText);
+            if (Btn("Remove", 70)) World(WorldCommand.OpRemoveKey, 0, _keyText);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
@@ -133,15 +133,15 @@ namespace ValheimAdminForge.Gui
             var known = KnownKeys[_knownIdx];
             if (GUILayout.Button(new GUIContent(known.Key, known.Value), GUILayout.Width(180), GUILayout.Height(22)))
                 _knownIdx = (_knownIdx + 1) % KnownKeys.Length;
-            if (Btn("Set", 50)) World(2, 0, known.Key);
-            if (Btn("Remove", 70)) World(3, 0, known.Key);
+            if (Btn("Set", 50)) World(WorldCommand.OpSetKey, 0, known.Key);
+            if (Btn("Remove", 70)) World(WorldCommand.OpRemoveKey, 0, known.Key);
             GUILayout.Label(new GUIContent("?", known.Value), GUILayout.Width(20));
             GUILayout.EndHorizontal();
 
             // Null before a world is loaded. The count then shows 0 and the list is empty.
             var keys = ZoneSystem.instance != null ? ZoneSystem.instance.GetGlobalKeys() : null;
             GUILayout.Label($"<color={GuiStyles.DimColor}>{(keys != null ? keys.Count : 0)} keys set</color>", GuiStyles.Info);
-            _keyScroll = GUILayout.BeginScrollView(_keyScroll, GUILayout.Height(TabLayout.ListHeight(430)));
+            _keyScroll = GUILayout.BeginScrollView(_keyScroll, GUILayout.Height(TabLayout.ListHeight(TabLayout.WorldReserve)));
             if (keys != null)
             {
                 // The "x" button only sends a request. The local key list changes only when the
@@ -152,7 +152,7 @@ namespace ValheimAdminForge.Gui
                     GUILayout.Label(k, GuiStyles.RowLabel);
                     GUILayout.FlexibleSpace();
                     if (GUILayout.Button("x", GUILayout.Width(24), GUILayout.Height(20)))
-                        World(3, 0, k);
+                        World(WorldCommand.OpRemoveKey, 0, k);
                     GUILayout.EndHorizontal();
                 }
             }
