@@ -155,9 +155,9 @@ namespace ValheimAdminForge.Gui
             // The selected row is drawn in the box style so it stands out.
             GUILayout.BeginHorizontal(e.PrefabName == _selectedPrefab ? "box" : GUIStyle.none, GUILayout.Height(RowHeight));
             // Modded entries with no mod name show "M"; vanilla ones show "V".
-            string tag = e.IsVanilla ? "V" : (e.ModName.Length > 0 ? e.ModName : "M");
+            string origin = e.IsVanilla ? "V" : (e.ModName.Length > 0 ? e.ModName : "M");
             string boss = e.IsBoss ? " · <b>BOSS</b>" : "";
-            if (GUILayout.Button($"{e.DisplayName}   <color={GuiStyles.DimColor}>{tag} · {e.Faction} · {e.BaseHealth:0} hp{boss}</color>",
+            if (GUILayout.Button($"{e.DisplayName}   <color={GuiStyles.DimColor}>{origin} · {e.Faction} · {e.BaseHealth:0} hp{boss}</color>",
                 GuiStyles.RowLabel, GUILayout.Height(26))) _selectedPrefab = e.PrefabName;
             GUILayout.FlexibleSpace();
             if (GUILayout.Button(new GUIContent("Spawn", "Spawn with the parameters above."), GUILayout.Width(58), GUILayout.Height(24)))

@@ -291,10 +291,10 @@ namespace ValheimAdminForge.Gui
 
         private static void ActRadius(string id)
         {
-            float.TryParse(_radiusText, out var nb);
+            float.TryParse(_radiusText, out var radius);
             // Radius 0 or less, including parse failure, falls back to 20 metres; e.g. "-5" sends
             // 20.
-            AdminRpc.Send("player_action", PlayerActionCommand.BuildArgs(id, TargetSelector.Current, 0, nb <= 0f ? 20f : nb, string.Empty));
+            AdminRpc.Send("player_action", PlayerActionCommand.BuildArgs(id, TargetSelector.Current, 0, radius <= 0f ? 20f : radius, string.Empty));
         }
 
         private static void ActSkill(string id)

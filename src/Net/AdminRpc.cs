@@ -31,7 +31,7 @@ namespace ValheimAdminForge.Net
         /// Compared by exact string equality with the client's version in OnHello, so any
         /// difference, including a suffix, counts as a mismatch.
         /// </summary>
-        private const string PluginVersion = "0.5.0";
+        private const string PluginVersion = Plugin.PluginVersion;
         /// <summary>
         /// Seconds of real time that Tick waits for a VAF_Response before it shows the no-response
         /// toast.
