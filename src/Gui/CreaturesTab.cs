@@ -55,9 +55,9 @@ namespace ValheimAdminForge.Gui
             int newMode = GUILayout.Toolbar(_originIdx, OriginTabs, GUILayout.Width(180));
             GUILayout.EndHorizontal();
 
-            var all = CreatureCatalog.Entries;
+            var entries = CreatureCatalog.Entries;
             // The mod picker row appears only under "Modded".
-            if (prevMode == 2) DrawModRow(all);
+            if (prevMode == 2) DrawModRow(entries);
 
             // Per-spawn parameters.
             GUILayout.BeginHorizontal();
@@ -79,7 +79,6 @@ namespace ValheimAdminForge.Gui
 
             _where.Draw();
 
-            var entries = all;
             string filter = (_search ?? "").Trim();
             // The list is rebuilt only when the catalog version, origin, mod filter or lower-cased
             // search text changes.
@@ -206,12 +205,11 @@ namespace ValheimAdminForge.Gui
             // With no search text, catalog order is kept and no scores are kept.
             bool filtering = filter.Length > 0;
             List<int> scores = filtering ? new List<int>() : null;
-            string modFilter = _modFilter;
             foreach (CreatureEntry e in entries)
             {
                 if (_originIdx == 1 && !e.IsVanilla) continue;
                 if (_originIdx == 2 && e.IsVanilla) continue;
-                if (_originIdx == 2 && modFilter.Length > 0 && e.ModName != modFilter) continue;
+                if (_originIdx == 2 && _modFilter.Length > 0 && e.ModName != _modFilter) continue;
                 int s = 0;
                 // A negative score means no match, and the entry is dropped.
                 if (filtering) { s = SearchRank.Score(e.DisplayName, e.PrefabName, filter); if (s < 0) continue; }

@@ -68,7 +68,7 @@ namespace ValheimAdminForge.Gui
             GUILayout.EndHorizontal();
             // Applied after EndHorizontal so Layout and Repaint draw the same controls within a
             // frame.
-            _mode = (AnchorMode)(byte)idx;
+            _mode = (AnchorMode)idx;
         }
     }
 }
